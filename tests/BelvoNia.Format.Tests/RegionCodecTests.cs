@@ -100,26 +100,19 @@ public class RegionCodecTests
         Assert.Equal((9UL, (uint?)3, "n", 42L), (records[0].PointId, records[0].CollectionId, records[0].Cells[0].Name, records[0].Cells[0].Int64));
     }
 
-    [Theory]
-    [InlineData(5, 9, "Unknown payload kind 9.")]
-    [InlineData(13, 0, "Int64 payload truncated.")]
-    public void PayloadCellsRefuseAnUnknownKindOrTruncation(int at, byte value, string message)
+    [Fact]
+    public void PayloadCellsRefuseTruncationOrAnUnknownKind()
     {
-        // One cell: count(2) name_length(2) 'n' kind(at 5) i64(6..13); index 13 cuts the value short.
+        // One cell: count(2) name_length(2) 'n' kind(at 5) i64.
         using MemoryStream stream = new();
         VectorPayloadCellCodec.WriteCells(stream, [VectorPayloadCell.FromInt64("n", 42)]);
         byte[] bytes = stream.ToArray();
-        if (at < bytes.Length - 1)
-        {
-            bytes[at] = value;
-        }
-        else
-        {
-            bytes = bytes[..at];
-        }
-
         int offset = 0;
-        Assert.Equal(message, Message(VectorPayloadCellCodec.TryReadCells(bytes, ref offset)));
+        Assert.Equal("Int64 payload truncated.", Message(VectorPayloadCellCodec.TryReadCells(bytes[..^1], ref offset)));
+
+        bytes[5] = 9;
+        offset = 0;
+        Assert.Equal("Unknown payload kind 9.", Message(VectorPayloadCellCodec.TryReadCells(bytes, ref offset)));
     }
 
     private static byte[] IndexRegion(params byte[] extra) => [.. VectorIndexRegionCodec.Encode(
