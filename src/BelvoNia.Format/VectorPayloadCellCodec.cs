@@ -51,7 +51,7 @@ public static class VectorPayloadCellCodec
             case VectorPayloadKind.Utf8String:
             {
                 var valueBytes = Encoding.UTF8.GetBytes(cell.Utf8 ?? string.Empty);
-                BinaryPrimitives.WriteUInt16LittleEndian(scratch[..2], (ushort)valueBytes.Length);
+                BinaryPrimitives.WriteUInt16LittleEndian(scratch[..2], checked((ushort)valueBytes.Length));
                 stream.Write(scratch[..2]);
                 stream.Write(valueBytes);
                 break;
@@ -168,12 +168,12 @@ public static class VectorPayloadCellCodec
 
     private static void WriteUtf8Array(Stream stream, ImmutableArray<string> values, Span<byte> scratch)
     {
-        BinaryPrimitives.WriteUInt16LittleEndian(scratch[..2], (ushort)values.Length);
+        BinaryPrimitives.WriteUInt16LittleEndian(scratch[..2], checked((ushort)values.Length));
         stream.Write(scratch[..2]);
         foreach (var value in values)
         {
             var valueBytes = Encoding.UTF8.GetBytes(value);
-            BinaryPrimitives.WriteUInt16LittleEndian(scratch[..2], (ushort)valueBytes.Length);
+            BinaryPrimitives.WriteUInt16LittleEndian(scratch[..2], checked((ushort)valueBytes.Length));
             stream.Write(scratch[..2]);
             stream.Write(valueBytes);
         }
@@ -181,7 +181,7 @@ public static class VectorPayloadCellCodec
 
     private static void WriteInt64Array(Stream stream, ImmutableArray<long> values, Span<byte> scratch)
     {
-        BinaryPrimitives.WriteUInt16LittleEndian(scratch[..2], (ushort)values.Length);
+        BinaryPrimitives.WriteUInt16LittleEndian(scratch[..2], checked((ushort)values.Length));
         stream.Write(scratch[..2]);
         foreach (var v in values)
         {

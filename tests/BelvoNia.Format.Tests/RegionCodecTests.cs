@@ -115,6 +115,17 @@ public class RegionCodecTests
         Assert.Equal("Unknown payload kind 9.", Message(VectorPayloadCellCodec.TryReadCells(bytes, ref offset)));
     }
 
+    [Fact]
+    public void PayloadCellsRefuseToWriteAValueLongerThanItsU16Length()
+    {
+        // Cut to 16 bits, the length would give an image that does not read back.
+        string text = new('x', 70_000);
+        using MemoryStream stream = new();
+        Assert.Throws<OverflowException>(() => VectorPayloadCellCodec.WriteCells(stream, [VectorPayloadCell.FromUtf8("s", text)]));
+        Assert.Throws<OverflowException>(() => VectorPayloadCellCodec.WriteCells(stream, [VectorPayloadCell.FromUtf8Array("a", [text])]));
+        Assert.Throws<OverflowException>(() => VectorPayloadCellCodec.WriteCells(stream, [VectorPayloadCell.FromInt64Array("i", [.. new long[70_000]])]));
+    }
+
     private static byte[] IndexRegion(params byte[] extra) => [.. VectorIndexRegionCodec.Encode(
         [(4u, "f")],
         [new VectorHnswConfigEntry(1, 8, 100, 40, ready: false, extendCandidates: true, keepPrunedConnections: true)],
