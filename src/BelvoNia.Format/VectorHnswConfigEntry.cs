@@ -49,11 +49,11 @@ public sealed class VectorHnswConfigEntry
 
     public byte PackStatus()
     {
-        return (byte)((Ready ? StatusReady : 0) | (ExtendCandidates ? 2 : 0) | (ExtendPrune ? 4 : 0) |
-                       (KeepPrunedConnections ? 8 : 0));
+        return (byte)((Ready ? StatusReady : 0) | (ExtendCandidates ? StatusExtendCandidates : 0) | (ExtendPrune ? StatusExtendPrune : 0) |
+                       (KeepPrunedConnections ? StatusKeepPruned : 0));
     }
 
     public static (bool Ready, bool ExtendCandidates, bool ExtendPrune, bool KeepPruned)
         UnpackStatus(byte status) =>
-        ((status & StatusReady) != 0, (status & 2) != 0, (status & 4) != 0, (status & 8) != 0);
+        ((status & StatusReady) != 0, (status & StatusExtendCandidates) != 0, (status & StatusExtendPrune) != 0, (status & StatusKeepPruned) != 0);
 }

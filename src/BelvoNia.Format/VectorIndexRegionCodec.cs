@@ -189,9 +189,9 @@ public static class VectorIndexRegionCodec
             offset += 4;
             int efSearch = BinaryPrimitives.ReadInt32LittleEndian(region.Slice(offset, 4));
             offset += 4;
-            (bool, bool, bool, bool) status = VectorHnswConfigEntry.UnpackStatus(region[offset]);
+            (bool Ready, bool ExtendCandidates, bool ExtendPrune, bool KeepPruned) status = VectorHnswConfigEntry.UnpackStatus(region[offset]);
             offset += 1;
-            builder.Add(new VectorHnswConfigEntry(internId, m, efConstruction, efSearch, status.Item1, status.Item2, status.Item3, status.Item4));
+            builder.Add(new VectorHnswConfigEntry(internId, m, efConstruction, efSearch, status.Ready, status.ExtendCandidates, status.ExtendPrune, status.KeepPruned));
         }
 
         return Result.Success((builder.ToImmutable(), offset));
