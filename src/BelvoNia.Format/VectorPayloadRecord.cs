@@ -63,7 +63,7 @@ public static class VectorPayloadRegionCodec
 
     public static Result<(ImmutableArray<VectorPayloadSchemaEntry> Schema, ImmutableArray<VectorPayloadRecord> Records)> TryDecode(
         ReadOnlySpan<byte> region)
-        => TryDecode(region, formatRevision: 2);
+        => TryDecode(region, VectorFileHeader.CurrentFormatRevision);
 
     public static Result<(ImmutableArray<VectorPayloadSchemaEntry> Schema, ImmutableArray<VectorPayloadRecord> Records)> TryDecode(
         ReadOnlySpan<byte> region,

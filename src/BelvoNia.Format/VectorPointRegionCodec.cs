@@ -53,7 +53,7 @@ public static class VectorPointRegionCodec
         var b = ImmutableArray.CreateBuilder<VectorPointRecord>(capacity);
         for (ulong i = 0; i < count; i++)
         {
-            if (pos + 8 + 4 + 4 > region.Length)
+            if (pos + minRecordSize > region.Length)
                 return Result.Error<ImmutableArray<VectorPointRecord>>(VectorErrors.Format($"Point region truncated at record {i} header."));
 
             ulong pointId = BinaryPrimitives.ReadUInt64LittleEndian(region.Slice(pos, 8)); pos += 8;

@@ -221,7 +221,7 @@ public static class VectorPrimaryImage
         byte[] tenantBytes,
         byte[] ttlBytes)
     {
-        const ulong catalogOffset = 512;
+        const ulong catalogOffset = VectorFileHeader.ByteLength;
         ulong catalogLength = (ulong)catalogBytes.Length;
         ulong pointOffset = catalogOffset + catalogLength;
         ulong pointLength = (ulong)pointBytes.Length;
@@ -273,7 +273,7 @@ public static class VectorPrimaryImage
         byte[] ttlBytes)
     {
         VectorFileHeader.WriteV1(
-            image.AsSpan(0, 512),
+            image.AsSpan(0, VectorFileHeader.ByteLength),
             layout.CatalogOffset,
             layout.CatalogLength,
             layout.PointOffset,

@@ -45,7 +45,7 @@ public static class VectorSparseRegionCodec
     /// <summary>Decodes a sparse region of the current format revision.</summary>
     public static Result<ImmutableArray<VectorSparsePointRecord>> TryDecode(ReadOnlySpan<byte> region)
     {
-        return TryDecode(region, (ushort)VectorFormatConstants.FormatRevision);
+        return TryDecode(region, VectorFileHeader.CurrentFormatRevision);
     }
 
     /// <summary>

@@ -38,7 +38,7 @@ public static class VectorTtlRegionCodec
     /// <summary>Decodes TTL entries of the current format revision.</summary>
     public static Result<ImmutableArray<VectorTtlEntry>> TryDecode(ReadOnlySpan<byte> region)
     {
-        return TryDecode(region, (ushort)VectorFormatConstants.FormatRevision);
+        return TryDecode(region, VectorFileHeader.CurrentFormatRevision);
     }
 
     /// <summary>
