@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Collections.Immutable;
 using System.Text;
 using Robotico.Result;
+using Robotico.Result.Errors;
 
 namespace BelvoNia.Format;
 
@@ -10,24 +11,24 @@ public static class VectorIndexRegionCodec
 {
     /// <summary>Encodes the (interned id, field name) directory and empty trailers. (vector-db.md §6.1)</summary>
     public static byte[] Encode(IReadOnlyList<(uint InternedFieldId, string Name)> indexedFields)
-        => Encode(indexedFields, System.Array.Empty<VectorHnswConfigEntry>(), System.Array.Empty<VectorIvfConfigEntry>(), System.Array.Empty<VectorDiskAnnConfigEntry>(), System.Array.Empty<VectorTierConfigEntry>());
+        => Encode(indexedFields, Array.Empty<VectorHnswConfigEntry>(), Array.Empty<VectorIvfConfigEntry>(), Array.Empty<VectorDiskAnnConfigEntry>(), Array.Empty<VectorTierConfigEntry>());
 
     /// <summary>Encodes the directory + HNSW trailer and empty IVF / DiskANN / tier trailers. (vector-db.md §6.1)</summary>
     public static byte[] Encode(IReadOnlyList<(uint InternedFieldId, string Name)> indexedFields, IReadOnlyList<VectorHnswConfigEntry> hnswConfigs)
-        => Encode(indexedFields, hnswConfigs, System.Array.Empty<VectorIvfConfigEntry>(), System.Array.Empty<VectorDiskAnnConfigEntry>(), System.Array.Empty<VectorTierConfigEntry>());
+        => Encode(indexedFields, hnswConfigs, Array.Empty<VectorIvfConfigEntry>(), Array.Empty<VectorDiskAnnConfigEntry>(), Array.Empty<VectorTierConfigEntry>());
 
     /// <summary>Encodes the directory + HNSW trailer + IVF trailer and empty DiskANN / tier trailers. (vector-db.md §6.1)</summary>
     public static byte[] Encode(IReadOnlyList<(uint InternedFieldId, string Name)> indexedFields, IReadOnlyList<VectorHnswConfigEntry> hnswConfigs, IReadOnlyList<VectorIvfConfigEntry> ivfConfigs)
-        => Encode(indexedFields, hnswConfigs, ivfConfigs, System.Array.Empty<VectorDiskAnnConfigEntry>(), System.Array.Empty<VectorTierConfigEntry>());
+        => Encode(indexedFields, hnswConfigs, ivfConfigs, Array.Empty<VectorDiskAnnConfigEntry>(), Array.Empty<VectorTierConfigEntry>());
 
     /// <summary>Encodes the segment index region: the indexed field directory, the HNSW config trailer, the IVF trailer, the DiskANN trailer, and the storage-tier trailer.</summary>
     public static byte[] Encode(IReadOnlyList<(uint InternedFieldId, string Name)> indexedFields, IReadOnlyList<VectorHnswConfigEntry> hnswConfigs, IReadOnlyList<VectorIvfConfigEntry> ivfConfigs, IReadOnlyList<VectorDiskAnnConfigEntry> diskAnnConfigs, IReadOnlyList<VectorTierConfigEntry> tierConfigs)
     {
-        System.ArgumentNullException.ThrowIfNull(indexedFields);
-        System.ArgumentNullException.ThrowIfNull(hnswConfigs);
-        System.ArgumentNullException.ThrowIfNull(ivfConfigs);
-        System.ArgumentNullException.ThrowIfNull(diskAnnConfigs);
-        System.ArgumentNullException.ThrowIfNull(tierConfigs);
+        ArgumentNullException.ThrowIfNull(indexedFields);
+        ArgumentNullException.ThrowIfNull(hnswConfigs);
+        ArgumentNullException.ThrowIfNull(ivfConfigs);
+        ArgumentNullException.ThrowIfNull(diskAnnConfigs);
+        ArgumentNullException.ThrowIfNull(tierConfigs);
         using MemoryStream ms = new MemoryStream();
         Span<byte> scratch = stackalloc byte[16];
         WriteFields(ms, indexedFields, scratch);
@@ -42,7 +43,7 @@ public static class VectorIndexRegionCodec
     public static Result<(ImmutableArray<(uint InternedFieldId, string Name)> Fields, ImmutableArray<VectorHnswConfigEntry> HnswConfigs, ImmutableArray<VectorIvfConfigEntry> IvfConfigs, ImmutableArray<VectorDiskAnnConfigEntry> DiskAnnConfigs, ImmutableArray<VectorTierConfigEntry> TierConfigs)> TryDecode(ReadOnlySpan<byte> region)
     {
         Result<(ImmutableArray<(uint, string)>, int)> fieldsResult = TryDecodeFields(region);
-        if (!fieldsResult.IsSuccess(out (ImmutableArray<(uint, string)> Fields, int Offset) fields, out Robotico.Result.Errors.IError? error)) return ErrorDecode(error!);
+        if (!fieldsResult.IsSuccess(out (ImmutableArray<(uint, string)> Fields, int Offset) fields, out IError? error)) return ErrorDecode(error!);
         if (fields.Offset == region.Length) return Result.Success((fields.Fields, ImmutableArray<VectorHnswConfigEntry>.Empty, ImmutableArray<VectorIvfConfigEntry>.Empty, ImmutableArray<VectorDiskAnnConfigEntry>.Empty, ImmutableArray<VectorTierConfigEntry>.Empty));
 
         Result<(ImmutableArray<VectorHnswConfigEntry>, int)> hnswResult = TryDecodeHnswTrailer(region, fields.Offset);
@@ -56,7 +57,7 @@ public static class VectorIndexRegionCodec
         return Result.Success((fields.Fields, hnsw.HnswConfigs, ivf.IvfConfigs, diskAnn.DiskAnnConfigs, tiers));
     }
 
-    private static Result<(ImmutableArray<(uint InternedFieldId, string Name)> Fields, ImmutableArray<VectorHnswConfigEntry> HnswConfigs, ImmutableArray<VectorIvfConfigEntry> IvfConfigs, ImmutableArray<VectorDiskAnnConfigEntry> DiskAnnConfigs, ImmutableArray<VectorTierConfigEntry> TierConfigs)> ErrorDecode(Robotico.Result.Errors.IError error)
+    private static Result<(ImmutableArray<(uint InternedFieldId, string Name)> Fields, ImmutableArray<VectorHnswConfigEntry> HnswConfigs, ImmutableArray<VectorIvfConfigEntry> IvfConfigs, ImmutableArray<VectorDiskAnnConfigEntry> DiskAnnConfigs, ImmutableArray<VectorTierConfigEntry> TierConfigs)> ErrorDecode(IError error)
         => Result.Error<(ImmutableArray<(uint, string)>, ImmutableArray<VectorHnswConfigEntry>, ImmutableArray<VectorIvfConfigEntry>, ImmutableArray<VectorDiskAnnConfigEntry>, ImmutableArray<VectorTierConfigEntry>)>(error);
 
     private static void WriteFields(MemoryStream ms, IReadOnlyList<(uint InternedFieldId, string Name)> indexedFields, Span<byte> scratch)
@@ -293,5 +294,5 @@ public static class VectorIndexRegionCodec
     }
 
     private static int BoundedCapacity(uint count, int remaining, int minEntrySize)
-        => (int)System.Math.Min(count, (uint)(System.Math.Max(remaining, 0) / minEntrySize));
+        => (int)Math.Min(count, (uint)(Math.Max(remaining, 0) / minEntrySize));
 }

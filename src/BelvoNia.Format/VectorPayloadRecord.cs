@@ -71,9 +71,8 @@ public static class VectorPayloadRegionCodec
     {
         if (region.Length < 8) { return Result.Error<(ImmutableArray<VectorPayloadSchemaEntry>, ImmutableArray<VectorPayloadRecord>)>(VectorErrors.Format("Payload region truncated.")); }
 
-        var offset = 0;
         var schemaCount = BinaryPrimitives.ReadUInt32LittleEndian(region.Slice(0, 4));
-        offset = 4;
+        var offset = 4;
         // Each schema entry takes at least 7 bytes, so the remaining bytes bound the capacity.
         var schemaCapacity = (int)Math.Min(schemaCount, (uint)((region.Length - offset) / 7));
         var schemaBuilder = ImmutableArray.CreateBuilder<VectorPayloadSchemaEntry>(schemaCapacity);

@@ -16,7 +16,6 @@ public static class VectorPointRegionCodec
         using var ms = new MemoryStream();
         Span<byte> u8 = stackalloc byte[8];
         Span<byte> u4 = stackalloc byte[4];
-        Span<byte> u4v = stackalloc byte[4];
 
         BinaryPrimitives.WriteUInt64LittleEndian(u8, (ulong)points.Count);
         ms.Write(u8);
@@ -31,8 +30,8 @@ public static class VectorPointRegionCodec
             ms.Write(u4);
             foreach (var v in p.Dense)
             {
-                BinaryPrimitives.WriteSingleLittleEndian(u4v, v);
-                ms.Write(u4v);
+                BinaryPrimitives.WriteSingleLittleEndian(u4, v);
+                ms.Write(u4);
             }
         }
         return ms.ToArray();

@@ -630,7 +630,7 @@ public static class VectorPrimaryImage
             }
 
             VectorCatalogEntry collection = collections[(int)point.CollectionId];
-            if (point.Dense.Length != 0 && point.Dense.Length != (long)collection.Dimensions)
+            if (point.Dense.Length != 0 && point.Dense.Length != collection.Dimensions)
             {
                 return Result.Error(VectorErrors.Format(
                     $"Point {point.PointId} dimensions {point.Dense.Length} != collection '{collection.Name}' dimensions {collection.Dimensions}."));

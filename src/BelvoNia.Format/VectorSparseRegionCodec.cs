@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Collections.Immutable;
 using System.Text;
-using BelvoNia.Format;
 using Robotico.Result;
 using Robotico.Result.Errors;
 
@@ -28,13 +27,11 @@ public static class VectorSparseRegionCodec
             stream.Write(scratch[..4]);
             foreach (var term in point.Terms)
             {
-                var text = term.Term;
-                var weight = term.Weight;
-                var terms = Encoding.UTF8.GetBytes(text);
-                BinaryPrimitives.WriteUInt16LittleEndian(scratch[..2], (ushort)terms.Length);
+                var termBytes = Encoding.UTF8.GetBytes(term.Term);
+                BinaryPrimitives.WriteUInt16LittleEndian(scratch[..2], (ushort)termBytes.Length);
                 stream.Write(scratch[..2]);
-                stream.Write(terms);
-                BinaryPrimitives.WriteSingleLittleEndian(scratch[..4], weight);
+                stream.Write(termBytes);
+                BinaryPrimitives.WriteSingleLittleEndian(scratch[..4], term.Weight);
                 stream.Write(scratch[..4]);
             }
         }

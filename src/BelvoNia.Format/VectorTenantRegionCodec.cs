@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Collections.Immutable;
 using System.Text;
-using BelvoNia.Format;
 using Robotico.Result;
 using Robotico.Result.Errors;
 
@@ -28,11 +27,9 @@ public static class VectorTenantRegionCodec
         stream.Write(scratch[..4]);
         foreach (var binding in bindings)
         {
-            var tenantId = binding.TenantId;
-            var collectionId = binding.CollectionId;
-            BinaryPrimitives.WriteUInt32LittleEndian(scratch[..4], tenantId);
+            BinaryPrimitives.WriteUInt32LittleEndian(scratch[..4], binding.TenantId);
             stream.Write(scratch[..4]);
-            BinaryPrimitives.WriteUInt32LittleEndian(scratch[..4], collectionId);
+            BinaryPrimitives.WriteUInt32LittleEndian(scratch[..4], binding.CollectionId);
             stream.Write(scratch[..4]);
         }
 
@@ -177,11 +174,11 @@ public static class VectorTenantRegionCodec
                 return Result.Error<ImmutableArray<(uint, uint)>>(VectorErrors.Format($"Tenant binding {j} truncated."));
             }
 
-            var bTenant = BinaryPrimitives.ReadUInt32LittleEndian(region.Slice(offset, 4));
+            var tenantId = BinaryPrimitives.ReadUInt32LittleEndian(region.Slice(offset, 4));
             offset += 4;
-            var bCollection = BinaryPrimitives.ReadUInt32LittleEndian(region.Slice(offset, 4));
+            var collectionId = BinaryPrimitives.ReadUInt32LittleEndian(region.Slice(offset, 4));
             offset += 4;
-            bindingsBuilder.Add((bTenant, bCollection));
+            bindingsBuilder.Add((tenantId, collectionId));
         }
 
         return Result.Success(bindingsBuilder.ToImmutable());

@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Collections.Immutable;
-using BelvoNia.Format;
 using Robotico.Result;
 using Robotico.Result.Errors;
 
