@@ -49,7 +49,7 @@ public static class VectorPointRegionCodec
         int pos = 8;
         const int minRecordSize = 8 + 4 + 4;
         int capacity = (int)Math.Min(count, (ulong)((region.Length - pos) / minRecordSize));
-        var b = ImmutableArray.CreateBuilder<VectorPointRecord>(capacity);
+        var builder = ImmutableArray.CreateBuilder<VectorPointRecord>(capacity);
         for (ulong i = 0; i < count; i++)
         {
             if (pos + minRecordSize > region.Length)
@@ -68,12 +68,12 @@ public static class VectorPointRegionCodec
             {
                 dense[j] = BinaryPrimitives.ReadSingleLittleEndian(region.Slice(pos, 4)); pos += 4;
             }
-            b.Add(new VectorPointRecord(pointId, collectionId, dense));
+            builder.Add(new VectorPointRecord(pointId, collectionId, dense));
         }
 
         if (pos != region.Length)
             return Result.Error<ImmutableArray<VectorPointRecord>>(VectorErrors.Format($"Point region has {region.Length - pos} trailing byte(s)."));
 
-        return Result.Success(b.ToImmutable());
+        return Result.Success(builder.ToImmutable());
     }
 }
